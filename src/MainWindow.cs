@@ -181,6 +181,19 @@ public sealed class MainWindow : Window
             try { s.IsNonClientRegionSupportEnabled = true; } catch { /* not supported on some runtimes */ }
 
             core.SetVirtualHostNameToFolderMapping(Host, ui, CoreWebView2HostResourceAccessKind.Deny);
+            // The page's own files are answered here, so that each carries the CSP header.
+            core.AddWebResourceRequestedFilter(Origin + "*", CoreWebView2WebResourceContext.All);
+            core.WebResourceRequested += (_, e) =>
+            {
+                var file = Path.Combine(ui, Uri.UnescapeDataString(new Uri(e.Request.Uri).AbsolutePath).TrimStart('/'));
+                if (file.Contains("..") || !File.Exists(file)) return;
+                var type = Path.GetExtension(file).ToLowerInvariant() switch
+                {
+                    ".html" => "text/html", ".js" => "text/javascript", ".css" => "text/css", _ => "application/octet-stream",
+                };
+                e.Response = env.CreateWebResourceResponse(File.OpenRead(file), 200, "OK",
+                    $"Content-Type: {type}; charset=utf-8\r\nContent-Security-Policy: {Csp}");
+            };
             core.NavigationStarting += (_, e) => { if (!e.Uri.StartsWith(Origin, StringComparison.OrdinalIgnoreCase)) e.Cancel = true; };
             core.NewWindowRequested += (_, e) => e.Handled = true;
             core.DownloadStarting += (_, e) => e.Cancel = true;
