@@ -191,7 +191,7 @@ public sealed class MainWindow : Window
                 {
                     ".html" => "text/html", ".js" => "text/javascript", ".css" => "text/css", _ => "application/octet-stream",
                 };
-                e.Response = env.CreateWebResourceResponse(File.OpenRead(file), 200, "OK",
+                e.Response = env.CreateWebResourceResponse(new MemoryStream(File.ReadAllBytes(file)), 200, "OK",
                     $"Content-Type: {type}; charset=utf-8\r\nContent-Security-Policy: {Csp}");
             };
             core.NavigationStarting += (_, e) => { if (!e.Uri.StartsWith(Origin, StringComparison.OrdinalIgnoreCase)) e.Cancel = true; };

@@ -23,4 +23,15 @@ public class SystemInfoTests
                      r["existingParent"]!.GetValue<string>().TrimEnd(Path.DirectorySeparatorChar));
         Assert.True(r["freeGb"]!.GetValue<double>() > 0);
     }
+
+    [Fact]
+    public void CollectTellsWhetherDalbeNixIsAlreadyInstalledInTheFolder()
+    {
+        var dir = InnoRunnerTests.TempDir();
+        Assert.False(SystemInfo.Collect(dir)["installed"]!.GetValue<bool>());
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "settings.json"), "{}");
+        try { Assert.True(SystemInfo.Collect(dir)["installed"]!.GetValue<bool>()); }
+        finally { Directory.Delete(dir, true); }
+    }
 }
