@@ -77,7 +77,7 @@ class Handler(BaseHTTPRequestHandler):
 
 def watch_parent(parent):
     while os.getppid() == parent:
-        time.sleep(0.5)
+        time.sleep(0.2)
     os._exit(0)
 
 
