@@ -187,10 +187,7 @@ public sealed class MainWindow : Window
             {
                 var file = Path.Combine(ui, Uri.UnescapeDataString(new Uri(e.Request.Uri).AbsolutePath).TrimStart('/'));
                 if (file.Contains("..") || !File.Exists(file)) return;
-                var type = Path.GetExtension(file).ToLowerInvariant() switch
-                {
-                    ".html" => "text/html", ".js" => "text/javascript", ".css" => "text/css", _ => "application/octet-stream",
-                };
+                var type = Path.GetExtension(file) switch { ".html" => "text/html", ".js" => "text/javascript", _ => "text/css" };
                 e.Response = env.CreateWebResourceResponse(new MemoryStream(File.ReadAllBytes(file)), 200, "OK",
                     $"Content-Type: {type}; charset=utf-8\r\nContent-Security-Policy: {Csp}");
             };

@@ -40,12 +40,12 @@ function show(screen) {
   for (const s of document.querySelectorAll("main > section")) s.hidden = s.id !== screen;
   current = screen;
   if (!readySent) { readySent = true; call("ready"); }
-  call("snapshot", { name: screen }).catch(report);
+  return call("snapshot", { name: screen }).catch(report);
 }
 
-/** The last screen: in auto mode the window exits with what it was. */
-function end(screen) {
-  show(screen);
+/** The last screen: in auto mode the window exits with what it was, once its snapshot is taken. */
+async function end(screen) {
+  await show(screen);
   if (info.auto) call("autoDone", { screen, result: finished });
 }
 
