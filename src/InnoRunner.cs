@@ -184,12 +184,14 @@ public sealed class InnoRunner
         var innerT = new Tail();
         var lastStatus = "";
         JsonObject? last = null;
+        // Disposed when the poll ends, so the engine's process handle is released.
+        using var proc = _proc!;
 
         while (true)
         {
             // Read before the final reads, so the pass that sees the exit still drains status and
             // log lines written just before it.
-            var exited = _proc!.HasExited;
+            var exited = proc.HasExited;
 
             var s = ReadShared(_statusFile);
             if (s is not null && s != lastStatus)
@@ -239,7 +241,7 @@ public sealed class InnoRunner
         tail.AddRange(innerT.Recent.Skip(Math.Max(0, innerT.Recent.Count - 15)).Select(l => "engine  " + l));
         Finished?.Invoke(new JsonObject
         {
-            ["exitCode"] = _proc.ExitCode,
+            ["exitCode"] = proc.ExitCode,
             ["status"] = last?.DeepClone() ?? new JsonObject(),
             ["logTail"] = new JsonArray(tail.Select(l => (JsonNode?)JsonValue.Create(l)).ToArray()),
             ["setupLog"] = _logFile,
