@@ -181,7 +181,7 @@ public sealed class InnoRunner
     void Poll(string engineLog)
     {
         var outer = new Tail();
-        var innerT = new Tail();
+        var inner = new Tail();
         var lastStatus = "";
         JsonObject? last = null;
         // Disposed when the poll ends, so the engine's process handle is released.
@@ -216,7 +216,7 @@ public sealed class InnoRunner
                 .Select(StripStamp)
                 .ToList();
             // Engine log lines are not noise-filtered or stamp-stripped, only prefixed.
-            merged.AddRange(ReadNew(engineLog, innerT).Select(l => "engine  " + l));
+            merged.AddRange(ReadNew(engineLog, inner).Select(l => "engine  " + l));
             if (merged.Count > 0) Log?.Invoke(merged);
 
             if (exited) break;
@@ -238,12 +238,12 @@ public sealed class InnoRunner
 
         // The summary uses at most 25 outer lines and 15 engine lines.
         var tail = outer.Recent.Skip(Math.Max(0, outer.Recent.Count - 25)).Select(StripStamp).ToList();
-        tail.AddRange(innerT.Recent.Skip(Math.Max(0, innerT.Recent.Count - 15)).Select(l => "engine  " + l));
+        tail.AddRange(inner.Recent.Skip(Math.Max(0, inner.Recent.Count - 15)).Select(l => "engine  " + l));
         Finished?.Invoke(new JsonObject
         {
             ["exitCode"] = proc.ExitCode,
             ["status"] = last?.DeepClone() ?? new JsonObject(),
-            ["logTail"] = new JsonArray(tail.Select(l => (JsonNode?)JsonValue.Create(l)).ToArray()),
+            ["logTail"] = new JsonArray(tail.Select(l => JsonValue.Create(l)).ToArray()),
             ["setupLog"] = _logFile,
             ["fresh"] = _fresh,
             ["rolledBack"] = rolledBack,
@@ -278,10 +278,7 @@ public sealed class InnoRunner
         "Non-default bitness", "Installing the file.", "Skipping due to", "-- File entry --",
     };
 
-    /// <summary>
-    /// For a line longer than 26 characters with '-' at 4 and 7, a space at 10 and ':' at 13, this
-    /// keeps the eight characters from index 11 and the text from index 23 on.
-    /// </summary>
+    /// <summary>Shortens an Inno log line's "yyyy-MM-dd HH:mm:ss.fff" stamp to the time of day.</summary>
     static string StripStamp(string l) =>
         l.Length > 26 && l[4] == '-' && l[7] == '-' && l[10] == ' ' && l[13] == ':'
             ? l.Substring(11, 8) + "  " + l.Substring(23).TrimStart()
