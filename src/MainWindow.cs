@@ -126,10 +126,10 @@ public sealed class MainWindow : Window
             // Fully transparent to the user: the capture reads the web view's pixels directly.
             SetLayeredWindowAttributes(h, 0, 0, 0x2 /*LWA_ALPHA*/);
         }
-        int on = 1, border = 2, caption = 0x242322;  // DWMWCP_ROUND=2, border COLORREF 0x242322
-        DwmSetWindowAttribute(h, 20 /*DWMWA_USE_IMMERSIVE_DARK_MODE*/, ref on, sizeof(int));
-        DwmSetWindowAttribute(h, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref border, sizeof(int));
-        DwmSetWindowAttribute(h, 34 /*DWMWA_BORDER_COLOR*/, ref caption, sizeof(int));
+        int darkMode = 1, corner = 2, borderColor = 0x242322;  // DWMWCP_ROUND=2, border COLORREF 0x242322
+        DwmSetWindowAttribute(h, 20 /*DWMWA_USE_IMMERSIVE_DARK_MODE*/, ref darkMode, sizeof(int));
+        DwmSetWindowAttribute(h, 33 /*DWMWA_WINDOW_CORNER_PREFERENCE*/, ref corner, sizeof(int));
+        DwmSetWindowAttribute(h, 34 /*DWMWA_BORDER_COLOR*/, ref borderColor, sizeof(int));
     }
 
     [DllImport("user32.dll")]
@@ -389,8 +389,7 @@ public sealed class MainWindow : Window
                     if (kind == "install" && r["problem"]!.GetValue<string>() == "")
                     {
                         var dir = path.Trim().TrimEnd('\\');
-                        var existingModels = File.Exists(Path.Combine(dir, "settings.json")) ? DefaultModelsDir(dir) : "";
-                        r["existingModelsDir"] = existingModels;
+                        r["existingModelsDir"] = File.Exists(Path.Combine(dir, "settings.json")) ? DefaultModelsDir(dir) : "";
                     }
                     return r;
                 }
@@ -399,8 +398,7 @@ public sealed class MainWindow : Window
                     var initial = SystemInfo.Space(a["initial"]?.GetValue<string>() ?? "", "models", true)["existingParent"]?.GetValue<string>();
                     var dialog = new Microsoft.Win32.OpenFolderDialog { Title = a["title"]?.GetValue<string>() ?? "", Multiselect = false };
                     if (!string.IsNullOrEmpty(initial) && Directory.Exists(initial)) dialog.InitialDirectory = initial;
-                    var ok = dialog.ShowDialog(this) == true;
-                    return ok ? JsonValue.Create(dialog.FolderName) : null;
+                    return dialog.ShowDialog(this) == true ? JsonValue.Create(dialog.FolderName) : null;
                 }
             case "install":
                 {
@@ -414,10 +412,10 @@ public sealed class MainWindow : Window
                     // licence version (the UI sends the version it rendered; a stale page means "not agreed").
                     var samLicenceAccepted = a["samLicence"]?.GetValue<string>() == SamLicenceVersion;
                     if (!samLicenceAccepted) wanted.Remove("samdetect");
-                    var space = SystemInfo.Space(installDir, "install", _opts.TestMode)["problem"]!.GetValue<string>();
-                    if (space != "") throw new InvalidOperationException(space);
-                    var modelSpace = SystemInfo.Space(modelsDir, "models", _opts.TestMode)["problem"]!.GetValue<string>();
-                    if (modelSpace != "") throw new InvalidOperationException(modelSpace);
+                    var installProblem = SystemInfo.Space(installDir, "install", _opts.TestMode)["problem"]!.GetValue<string>();
+                    if (installProblem != "") throw new InvalidOperationException(installProblem);
+                    var modelsProblem = SystemInfo.Space(modelsDir, "models", _opts.TestMode)["problem"]!.GetValue<string>();
+                    if (modelsProblem != "") throw new InvalidOperationException(modelsProblem);
                     _installDir = Path.GetFullPath(installDir.Trim());
                     _runner?.Cleanup(false);
                     _runner = new InnoRunner();
@@ -484,7 +482,7 @@ public sealed class MainWindow : Window
                     if (_opts.TestMode) return new JsonObject { ["message"] = "Test mode: After Effects was not started" };
                     if (Process.GetProcessesByName("AfterFX").Length > 0)
                         return new JsonObject { ["message"] = "After Effects is already open. Restart it to load the panel." };
-                    var exe = SystemInfo.AfterEffectsExe(out var count)
+                    var exe = SystemInfo.AfterEffectsExe(out _)
                               ?? throw new InvalidOperationException("After Effects was not found.");
                     Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exe) });
                     return new JsonObject { ["message"] = "Starting After Effects" };
